@@ -32,6 +32,9 @@ namespace MassTools.NetworkAwareness.AvailableBW
         private System.Timers.Timer sendingTimer = null;
         // The destination address
         private string dst_addr;
+        // The probe packets' size and number per train
+        private int packet_size = Common.PacketSize;
+        private int packet_num = Common.ProbeNum;
 
         private PTRServer mServer;
 
@@ -80,9 +83,11 @@ namespace MassTools.NetworkAwareness.AvailableBW
 
         public void SetPacketSize(int n)
         {
+            this.packet_size = n;
         }
         public void SetPacketNum(int n)
         {
+            this.packet_num = n;
         }
         public void SetInterval(int millisecond)
         {
@@ -110,6 +115,8 @@ namespace MassTools.NetworkAwareness.AvailableBW
             PTRClient PTR_client = new PTRClient();
             PTR_client.ABWReadyEvent += new PTRClient.ABWReadyEventHandler(client_ABWReadyEvent);
             PTR_client.SetRemoteAddr(this.dst_addr);
+            PTR_client.SetPacketSize(this.packet_size);
+            PTR_client.SetPacketNum(this.packet_num);
             PTR_client.Start();
         }
 
@@ -411,7 +418,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
                 System.Console.WriteLine("come into get_packets ");
             }
 
-            while (true)
+            while (!this.bend)
             {
                 if (ptr.listen_sock.Poll(300000, SelectMode.SelectRead) == true)
                 {
@@ -427,6 +434,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
                 }
                 this.phase_finish(ptr);
             }
+            ptr.listen_sock.Close();
         }
 
         // this function accept client and start listening/forwarding thread

@@ -69,11 +69,11 @@ public class JPEGDecompress:Masslet,DataOutput,DataInput
     #region Masslet override functions
         public override bool Start()
         {
-            throw new Exception("The method or operation is not implemented.");
+            return true;
         }
         public override bool Stop()
         {
-            throw new Exception("The method or operation is not implemented.");
+            return true;
         }
     #endregion
 
