@@ -40,7 +40,7 @@ namespace Masslets.Tests
         public void JPEGDecompressWithoutSubscribersRaisesNothing()
         {
             JPEGDecompress m = new JPEGDecompress();
-            ((DataInput)m).GetSubscriber()(null, new MassletEventArgs(new byte[] { 1 }));
+            Assert.Null(Record.Exception(() => ((DataInput)m).GetSubscriber()(null, new MassletEventArgs(new byte[] { 1 }))));
         }
 
         #endregion
