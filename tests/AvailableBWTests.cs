@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using MassTools;
 using MassTools.NetworkAwareness.AvailableBW;
@@ -9,6 +12,27 @@ namespace Masslets.Tests
 {
     public class AvailableBWTests
     {
+        // announces a train to the server by hand; gives the UDP port of its reply, 0 if none
+        static int Announce(Socket control, string count)
+        {
+            control.ReceiveTimeout = 5000;
+            control.Connect(IPAddress.Loopback, Common.START_PORT + 1);
+            control.Send(Encoding.ASCII.GetBytes("$START$" + count + "$"));
+            byte[] reply = new byte[64];
+            string ready = Encoding.ASCII.GetString(reply, 0, control.Receive(reply));
+            return ready.StartsWith("$READY$$") ? Int32.Parse(ready.Split('$')[3]) : 0;
+        }
+
+        static void SendTrain(int port, int packets)
+        {
+            using (UdpClient udp = new UdpClient())
+                for (int i = 0; i < packets; i++)
+                {
+                    udp.Send(new byte[] { (byte)i }, 1, new IPEndPoint(IPAddress.Loopback, port));
+                    Thread.Sleep(1);
+                }
+        }
+
         [Fact]
         public void MeasuresAgainstTheServerOnLoopback()
         {
@@ -19,6 +43,31 @@ namespace Masslets.Tests
             server.StartServer();
             try
             {
+                Thread.Sleep(500);
+                // clients the server turns away or cuts short, after which it still measures
+                using (Socket control = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // a message that fills the server's buffer
+                    control.Connect(IPAddress.Loopback, Common.START_PORT + 1);
+                    control.Send(Encoding.ASCII.GetBytes("$START$" + new string('0', 1016) + "$"));
+                }
+                using (Socket control = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    Assert.Equal(0, Announce(control, "x"));
+                using (Socket control = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // more packets than the 256 records a train holds
+                    SendTrain(Announce(control, "300"), 300);
+                    byte[] header = new byte[6];
+                    Assert.Equal("$3072$", Encoding.ASCII.GetString(header, 0, control.Receive(header)));
+                }
+                using (Socket control = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // a client that drops its control connection before its train ends
+                    int port = Announce(control, "5");
+                    control.LingerState = new LingerOption(true, 0);
+                    control.Close();
+                    SendTrain(port, 5);
+                }
                 client.SetRemoteAddr("127.0.0.1");
                 client.SetInterval(500);
                 client.AddSubscriber(delegate(object sender, MassToolEventArgs e)
@@ -35,9 +84,8 @@ namespace Masslets.Tests
                 server.StopServer();
             }
             Assert.True(bw > 0 && !double.IsInfinity(bw), "bandwidth " + bw);
-            // once stopped, the server's receiving loop ends and closes its UDP socket
-            string bound = "00000000:" + (Common.START_PORT + 2).ToString("X4");
-            Assert.True(SpinWait.SpinUntil(() => !File.ReadAllText("/proc/net/udp").Contains(bound), 3000));
+            // once stopped, the server's receiving loops end and close their UDP sockets
+            Assert.True(SpinWait.SpinUntil(() => !File.ReadAllText("/proc/net/udp").Contains("00000000:28"), 3000));
         }
 
         static Common.pkt_rcd_t[] Train(params long[] ticksAndSeqs)

@@ -61,6 +61,11 @@ namespace Masslets.Tests
             finally { munmap(p, (UIntPtr)4096); }
         }
 
+        struct Named
+        {
+            public string name;
+        }
+
         [Fact]
         public void StructuresToBytesAndBack()
         {
@@ -69,6 +74,7 @@ namespace Masslets.Tests
             Assert.Equal(16, Converters.SizeOf(msg));
             Assert.Equal(480, BitConverter.ToInt32(bytes, 4));
             Assert.Equal(msg, (IMAGEMSG)Converters.ByteArrayToStructure(bytes, new IMAGEMSG()));
+            Assert.Equal(IntPtr.Size, Converters.StructureToByteArray(new Named { name = "x" }).Length);
 
             WithLowMemory(p =>
             {
@@ -111,15 +117,15 @@ namespace Masslets.Tests
         {
             WithLowMemory(p =>
             {
-                // 4 x 2 pixels, 24 bits each in B, G, R order
+                // 3 x 2 pixels, 24 bits each in B, G, R order, rows 4-byte aligned
                 byte[] pixels = new byte[24];
                 for (int i = 0; i < pixels.Length; i++)
                     pixels[i] = (byte)(i * 10);
                 Marshal.Copy(pixels, 0, (IntPtr)p, pixels.Length);
-                Bitmap b = (Bitmap)Converters.dataToImage(4, 2, p);
-                Assert.Equal(new Size(4, 2), b.Size);
+                Bitmap b = (Bitmap)Converters.dataToImage(3, 2, p);
+                Assert.Equal(new Size(3, 2), b.Size);
                 Assert.Equal(PixelFormat.Format24bppRgb, b.PixelFormat);
-                // the first pixel of each row, width * 3 bytes apart (libgdiplus reads
+                // the first pixel of each row, 12 bytes apart (libgdiplus reads
                 // the pixels after it in a row of such a bitmap 4 bytes apart)
                 Assert.Equal(Color.FromArgb(20, 10, 0).ToArgb(), b.GetPixel(0, 0).ToArgb());
                 Assert.Equal(Color.FromArgb(140, 130, 120).ToArgb(), b.GetPixel(0, 1).ToArgb());
@@ -140,7 +146,9 @@ namespace Masslets.Tests
             Assert.Equal(new Size(100, 100), Converters.StretchImage(new Bitmap(400, 200), 100, 100, false).Size);
             Assert.Equal(new Size(700, 100), Converters.StretchImage(new Bitmap(800, 100), 700, 480, false).Size);
             Assert.Equal(new Size(100, 500), Converters.StretchImage(new Bitmap(100, 600), 200, 500, false).Size);
-            Assert.Null(Converters.StretchImage(new Bitmap(300, 100), 200, 480, false));
+            Assert.Equal(new Size(200, 100), Converters.StretchImage(new Bitmap(300, 100), 200, 480, false).Size);
+            Image exact = new Bitmap(200, 100);
+            Assert.Same(exact, Converters.StretchImage(exact, 200, 480, false));
         }
 
         #endregion

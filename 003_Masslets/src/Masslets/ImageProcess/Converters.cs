@@ -58,7 +58,7 @@ namespace Masslets.ImageProcess
 			//Pointer to an allocated memory.        
 			IntPtr pObj = Marshal.AllocHGlobal(length);         
 			//This function copies data from a managed object into an unmanaged memory block.        
-			Marshal.StructureToPtr(obj, pObj, true); 
+			Marshal.StructureToPtr(obj, pObj, false); 
 			Marshal.Copy(pObj, array, 0, length);        
 			Marshal.FreeHGlobal(pObj); 
 			return array; 
@@ -93,7 +93,7 @@ namespace Masslets.ImageProcess
 
 		public static System.Drawing.Image dataToImage(int width, int height, int lpdata)
 		{
-			System.Drawing.Image returnImage = new Bitmap(width, height, width * 3,PixelFormat.Format24bppRgb, (IntPtr) lpdata );
+			System.Drawing.Image returnImage = new Bitmap(width, height, (width * 3 + 3) & ~3,PixelFormat.Format24bppRgb, (IntPtr) lpdata );
 			return returnImage;
 		}
 
@@ -117,7 +117,7 @@ namespace Masslets.ImageProcess
 
 		public static System.Drawing.Image StretchImage(System.Drawing.Image imageIn, int width, int height, bool bratio)
 		{
-            if (imageIn.Width < width && imageIn.Height < height)
+            if (imageIn.Width <= width && imageIn.Height <= height)
                 return imageIn;
 			System.Drawing.Image cutImage = null;
 			if (bratio)
@@ -137,13 +137,13 @@ namespace Masslets.ImageProcess
 				}
 				else
 				{
-					if (imageIn.Width > 640)
+					if (imageIn.Width > width)
 					{
 						cutImage = imageIn.GetThumbnailImage(width, imageIn.Height, null, IntPtr.Zero);
 					}
 					else
 					{
-						if (imageIn.Height > 480)
+						if (imageIn.Height > height)
 						{
 							cutImage = imageIn.GetThumbnailImage(imageIn.Width, height, null, IntPtr.Zero);
 						}

@@ -326,7 +326,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
                 p = filter_list;
             else
                 p = fi;
-            for (; p != null; p = p.next)
+            for (; p != null; p = (fi == null) ? p.next : null)
             {
                 if (p.dead == true)
                     continue;
@@ -357,17 +357,25 @@ namespace MassTools.NetworkAwareness.AvailableBW
                             String str = "$" + size + "$";
                             buf = Encoding.ASCII.GetBytes(str);
                             int len = buf.Length;
-                            p.control_sock.Send(buf, len, SocketFlags.None);
-                            if (this.debug)
+                            try
                             {
-                                System.Console.WriteLine(
-                                    "send out msg: | {0} |", str);
-                            }
+                                p.control_sock.Send(buf, len, SocketFlags.None);
+                                if (this.debug)
+                                {
+                                    System.Console.WriteLine(
+                                        "send out msg: | {0} |", str);
+                                }
 
-                            byte[] sendbuff = new byte[size];
-                            for (int i = 0; i < p.count; i++)
-                                Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
-                            p.control_sock.Send(sendbuff, size, SocketFlags.None);
+                                byte[] sendbuff = new byte[size];
+                                for (int i = 0; i < p.count; i++)
+                                    Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
+                                p.control_sock.Send(sendbuff, size, SocketFlags.None);
+                            }
+                            catch (SocketException)
+                            {
+                                p.control_sock.Close();
+                                p.dead = true;
+                            }
                             p.pre_time = this.get_time();
                         }
                     }
@@ -385,17 +393,25 @@ namespace MassTools.NetworkAwareness.AvailableBW
                     String str = "$" + size + "$";
                     buf = Encoding.ASCII.GetBytes(str);
                     int len = buf.Length;
-                    p.control_sock.Send(buf, len, SocketFlags.None);
-                    if (this.debug)
+                    try
                     {
-                        System.Console.WriteLine(
-                            "send out msg: | {0} |", str);
-                    }
+                        p.control_sock.Send(buf, len, SocketFlags.None);
+                        if (this.debug)
+                        {
+                            System.Console.WriteLine(
+                                "send out msg: | {0} |", str);
+                        }
 
-                    byte[] sendbuff=new byte[size];
-                    for (int i = 0; i < p.count; i++)
-                        Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
-                    p.control_sock.Send(sendbuff, size, SocketFlags.None);
+                        byte[] sendbuff=new byte[size];
+                        for (int i = 0; i < p.count; i++)
+                            Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
+                        p.control_sock.Send(sendbuff, size, SocketFlags.None);
+                    }
+                    catch (SocketException)
+                    {
+                        p.control_sock.Close();
+                        p.dead = true;
+                    }
                     p.count = 0;
                     p.pre_time = this.get_time();
                 }
@@ -418,11 +434,13 @@ namespace MassTools.NetworkAwareness.AvailableBW
                 System.Console.WriteLine("come into get_packets ");
             }
 
-            while (!this.bend)
+            while (!this.bend && !ptr.dead)
             {
                 if (ptr.listen_sock.Poll(300000, SelectMode.SelectRead) == true)
                 {
                     rSize = ptr.listen_sock.ReceiveFrom(rBuff, ref remote);
+                    if (ptr.count == ptr.record.Length)
+                        continue;
 
                     ptr.record[ptr.count].seq = rBuff[0];
                     long nowtick = this.get_time();
@@ -639,7 +657,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
             while (recseq <= 7 || (message[recseq-1] != '$'))
             {
                 nRcv = newsd.Receive(
-                    message, recseq, message.Length - recseq,
+                    message, recseq, message.Length - recseq - 1,
                     SocketFlags.None);
                 if (nRcv <= 0)
                 {
@@ -655,7 +673,11 @@ namespace MassTools.NetworkAwareness.AvailableBW
             if (stoken.StartsWith("$START") == true)
             {
                 String stokenPktNum = stoken.Substring(7, recseq - 8);
-                this.probe_num = Int32.Parse(stokenPktNum);
+                if (!Int32.TryParse(stokenPktNum, out this.probe_num))
+                {
+                    newsd.Close();
+                    return;
+                }
                 if (this.verbose == true)
                 {
                     System.Console.WriteLine(
