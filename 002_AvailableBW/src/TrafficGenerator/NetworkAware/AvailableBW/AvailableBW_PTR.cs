@@ -357,25 +357,17 @@ namespace MassTools.NetworkAwareness.AvailableBW
                             String str = "$" + size + "$";
                             buf = Encoding.ASCII.GetBytes(str);
                             int len = buf.Length;
-                            try
+                            p.control_sock.Send(buf, len, SocketFlags.None);
+                            if (this.debug)
                             {
-                                p.control_sock.Send(buf, len, SocketFlags.None);
-                                if (this.debug)
-                                {
-                                    System.Console.WriteLine(
-                                        "send out msg: | {0} |", str);
-                                }
+                                System.Console.WriteLine(
+                                    "send out msg: | {0} |", str);
+                            }
 
-                                byte[] sendbuff = new byte[size];
-                                for (int i = 0; i < p.count; i++)
-                                    Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
-                                p.control_sock.Send(sendbuff, size, SocketFlags.None);
-                            }
-                            catch (SocketException)
-                            {
-                                p.control_sock.Close();
-                                p.dead = true;
-                            }
+                            byte[] sendbuff = new byte[size];
+                            for (int i = 0; i < p.count; i++)
+                                Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
+                            p.control_sock.Send(sendbuff, size, SocketFlags.None);
                             p.pre_time = this.get_time();
                         }
                     }
@@ -393,25 +385,17 @@ namespace MassTools.NetworkAwareness.AvailableBW
                     String str = "$" + size + "$";
                     buf = Encoding.ASCII.GetBytes(str);
                     int len = buf.Length;
-                    try
+                    p.control_sock.Send(buf, len, SocketFlags.None);
+                    if (this.debug)
                     {
-                        p.control_sock.Send(buf, len, SocketFlags.None);
-                        if (this.debug)
-                        {
-                            System.Console.WriteLine(
-                                "send out msg: | {0} |", str);
-                        }
+                        System.Console.WriteLine(
+                            "send out msg: | {0} |", str);
+                    }
 
-                        byte[] sendbuff=new byte[size];
-                        for (int i = 0; i < p.count; i++)
-                            Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
-                        p.control_sock.Send(sendbuff, size, SocketFlags.None);
-                    }
-                    catch (SocketException)
-                    {
-                        p.control_sock.Close();
-                        p.dead = true;
-                    }
+                    byte[] sendbuff=new byte[size];
+                    for (int i = 0; i < p.count; i++)
+                        Array.Copy(p.record[i].ToByteArray(), 0, sendbuff, i * Common.pkt_rcd_t.Size(), Common.pkt_rcd_t.Size());
+                    p.control_sock.Send(sendbuff, size, SocketFlags.None);
                     p.count = 0;
                     p.pre_time = this.get_time();
                 }
@@ -450,7 +434,17 @@ namespace MassTools.NetworkAwareness.AvailableBW
                     ptr.count++;
                     ptr.pre_time = nowtick;
                 }
-                this.phase_finish(ptr);
+                try
+                {
+                    this.phase_finish(ptr);
+                }
+                catch (SocketException)
+                {
+                    // the control connection is lost: a send failed while phase_finish held the mutex
+                    ptr.control_sock.Close();
+                    ptr.dead = true;
+                    filter_mutex.ReleaseMutex();
+                }
             }
             ptr.listen_sock.Close();
         }
