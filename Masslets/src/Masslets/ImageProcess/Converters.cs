@@ -87,14 +87,12 @@ namespace Masslets.ImageProcess
 		public static System.Drawing.Image byteArrayToImage(byte[] byteArrayIn)
 		{
 			MemoryStream ms = new MemoryStream(byteArrayIn);
-			System.Drawing.Image returnImage = System.Drawing.Image.FromStream(ms);
-			return returnImage;
+			return System.Drawing.Image.FromStream(ms);
 		}
 
 		public static System.Drawing.Image dataToImage(int width, int height, int lpdata)
 		{
-			System.Drawing.Image returnImage = new Bitmap(width, height, (width * 3 + 3) & ~3,PixelFormat.Format24bppRgb, (IntPtr) lpdata );
-			return returnImage;
+			return new Bitmap(width, height, (width * 3 + 3) & ~3,PixelFormat.Format24bppRgb, (IntPtr) lpdata );
 		}
 
 		public static byte[] imageToJpegByteArray(System.Drawing.Image imageIn, long qulity)
@@ -122,8 +120,8 @@ namespace Masslets.ImageProcess
 			System.Drawing.Image cutImage = null;
 			if (bratio)
 			{
-				double resizeHor = (double)imageIn.Width / (double)width;
-				double resizeV = (double)imageIn.Height / (double)height;
+				double resizeHor = (double)imageIn.Width / width;
+				double resizeV = (double)imageIn.Height / height;
 				if (resizeHor > resizeV)
 					cutImage = imageIn.GetThumbnailImage(width, (int)(imageIn.Height / resizeHor), null, IntPtr.Zero);
 				else

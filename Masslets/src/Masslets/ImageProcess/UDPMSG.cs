@@ -41,9 +41,7 @@ namespace Masslets.ImageProcess
 
             byte[] ip = ReadBytes(b);
             byte[] payload = ReadBytes(b);
-            UDPMSG tr = new UDPMSG(ip == null ? null : new IPAddress(ip), payload);
-
-            return tr;
+            return new UDPMSG(ip == null ? null : new IPAddress(ip), payload);
         }
         static void WriteBytes(BinaryWriter w, byte[] bytes)
         {

@@ -310,7 +310,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
         long s_timetick,
         long e_timetick)
         {
-            return (((double)(e_timetick - s_timetick)) / (double)this.tick_freq);
+            return (double)(e_timetick - s_timetick) / this.tick_freq;
         }
 
         private void phase_finish(
@@ -356,8 +356,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
                             int size = Common.pkt_rcd_t.Size() * p.count;
                             String str = "$" + size + "$";
                             buf = Encoding.ASCII.GetBytes(str);
-                            int len = buf.Length;
-                            p.control_sock.Send(buf, len, SocketFlags.None);
+                            p.control_sock.Send(buf, buf.Length, SocketFlags.None);
                             if (this.debug)
                             {
                                 System.Console.WriteLine(
@@ -384,8 +383,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
                     int size = Common.pkt_rcd_t.Size() * p.count;
                     String str = "$" + size + "$";
                     buf = Encoding.ASCII.GetBytes(str);
-                    int len = buf.Length;
-                    p.control_sock.Send(buf, len, SocketFlags.None);
+                    p.control_sock.Send(buf, buf.Length, SocketFlags.None);
                     if (this.debug)
                     {
                         System.Console.WriteLine(
@@ -409,8 +407,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
         private void get_packets(filter_item ptr)
         {
             int rSize;
-            IPEndPoint remote_end = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint remote = (EndPoint)remote_end;
+            EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             byte[] rBuff = new byte[Common.BUF_SIZE];
 
             if (this.verbose)
