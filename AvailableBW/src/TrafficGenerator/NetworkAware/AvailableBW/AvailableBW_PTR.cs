@@ -180,7 +180,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
 
         filter_item filter_list = null;
 
-        int probe_num = 60;
+        int probe_num = Common.ProbeNum;
 
         // some configuration variables
         private bool verbose = false;                  // not default on
@@ -417,7 +417,7 @@ namespace MassTools.NetworkAwareness.AvailableBW
 
             while (!this.bend && !ptr.dead)
             {
-                if (ptr.listen_sock.Poll(300000, SelectMode.SelectRead) == true)
+                if (ptr.listen_sock.Poll((int)(GetPktTimeOut * 1000000), SelectMode.SelectRead) == true)
                 {
                     rSize = ptr.listen_sock.ReceiveFrom(rBuff, ref remote);
                     if (ptr.count == ptr.record.Length)
