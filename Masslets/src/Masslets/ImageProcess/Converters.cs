@@ -70,10 +70,10 @@ namespace Masslets.ImageProcess
 		public static object ByteArrayToStructure(byte[] bytearray,ValueType obj)
 		{ 
 			int length=Marshal.SizeOf(obj); 
-			IntPtr i=Marshal.AllocHGlobal(length);        
-			Marshal.Copy(bytearray,0,i,length); 
-			object tmp= Marshal.PtrToStructure(i, obj.GetType());        
-			Marshal.FreeHGlobal(i); 
+			IntPtr pObj=Marshal.AllocHGlobal(length);        
+			Marshal.Copy(bytearray,0,pObj,length); 
+			object tmp= Marshal.PtrToStructure(pObj, obj.GetType());        
+			Marshal.FreeHGlobal(pObj); 
 			return tmp; 
 		}
 

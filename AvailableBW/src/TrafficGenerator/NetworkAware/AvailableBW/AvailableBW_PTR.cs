@@ -201,13 +201,13 @@ namespace MassTools.NetworkAwareness.AvailableBW
         }
 
         public PTRServer(
-        bool d,
-        bool v,
-        bool h)
+        bool debug,
+        bool verbose,
+        bool help)
         {
             QueryPerformanceFrequency(ref this.tick_freq);
-            this.debug = d;
-            this.verbose = v;
+            this.debug = debug;
+            this.verbose = verbose;
         }
 
         public bool Start()
